@@ -212,7 +212,7 @@ namespace PsdSlimmer
                             // Process runs to its end before the loop stops.
                             cancellation.Token.ThrowIfCancellationRequested();
                             var result = engine.Process(list[i]);
-                            if (result.State == ResultState.Succeeded) { saved++; bytes += result.BytesSaved; }
+                            if (result.State == ResultState.Saved) { saved++; bytes += result.BytesSaved; }
                             else if (result.State == ResultState.Skipped) skipped++;
                             else failed++;
                             int completedNow = i + 1;
