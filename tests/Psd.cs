@@ -19,10 +19,10 @@ internal static class Psd
         throw new DirectoryNotFoundException("stubs/ not found above " + AppDomain.CurrentDomain.BaseDirectory);
     }
 
-    /// <summary>Version 1 is PSD, 2 is PSB. The XMP holds that many DocumentAncestors entries, none when 0.</summary>
+    /// <summary>Version 1 is PSD, 2 is PSB. The XMP holds that many DocumentAncestors entries.</summary>
     public static void Write(string path, int version, int ancestors)
     {
-        string list = ancestors == 0 ? "" : "<photoshop:DocumentAncestors><rdf:Bag>" + string.Concat(Enumerable.Range(0, ancestors).Select(i => "<rdf:li>xmp.did:" + i.ToString("x32") + "</rdf:li>")) + "</rdf:Bag></photoshop:DocumentAncestors>";
+        string list = "<photoshop:DocumentAncestors><rdf:Bag>" + string.Concat(Enumerable.Range(0, ancestors).Select(i => "<rdf:li>xmp.did:" + i.ToString("x32") + "</rdf:li>")) + "</rdf:Bag></photoshop:DocumentAncestors>";
         byte[] xmp = Encoding.UTF8.GetBytes("<?xpacket begin=\"\uFEFF\" id=\"W5M0MpCehiHzreSzNTczkc9d\"?><x:xmpmeta xmlns:x=\"adobe:ns:meta/\"><rdf:RDF xmlns:rdf=\"http://www.w3.org/1999/02/22-rdf-syntax-ns#\"><rdf:Description rdf:about=\"\" xmlns:photoshop=\"http://ns.adobe.com/photoshop/1.0/\" photoshop:ColorMode=\"3\">" + list + "</rdf:Description></rdf:RDF></x:xmpmeta><?xpacket end=\"w\"?>");
         var s = new MemoryStream();
         Action<long, int> put = (v, n) => { for (int i = n - 1; i >= 0; i--) s.WriteByte((byte)(v >> (8 * i))); };
