@@ -65,10 +65,10 @@ namespace PsdSlimmer
             {
                 log("处理: " + source);
                 File.WriteAllText(jobFile, BuildJobScript(source, temp, resultFile, taskLog, deepClean), new UTF8Encoding(false));
-                // Photoshop runs the generated script with -r. The process is not waited on;
-                // completion is signalled only by the result file.
+                // Photoshop runs the generated script with -r. The process is not waited on, and its
+                // handle is released at once; completion is signalled only by the result file.
                 var psi = new ProcessStartInfo(photoshopExe, "-r \"" + jobFile + "\""); psi.UseShellExecute = true;
-                System.Diagnostics.Process.Start(psi);
+                using (System.Diagnostics.Process.Start(psi)) { }
                 DateTime deadline = DateTime.UtcNow.AddHours(2);
                 int emittedLines = 0; int rootTotal = 0; int rootDone = 0;
                 // Polling stops when the script writes the result file or after two hours. On
@@ -146,7 +146,8 @@ namespace PsdSlimmer
 
         /// <summary>
         /// File.Replace swaps the files and keeps the old source as the backup. If the swap throws
-        /// and the source is gone, the backup is moved back before the error is rethrown.
+        /// and the source is gone, the backup is moved back before the error is rethrown. Once the
+        /// swap is done, a backup that cannot be deleted is left for the next run to remove.
         /// </summary>
         private static void AtomicReplace(string temp, string source)
         {
@@ -157,7 +158,7 @@ namespace PsdSlimmer
                 // needs to create the backup path itself.
                 if (File.Exists(backup)) File.Delete(backup);
                 File.Replace(temp, source, backup, true);
-                File.Delete(backup);
+                try { File.Delete(backup); } catch {}
             }
             catch
             {

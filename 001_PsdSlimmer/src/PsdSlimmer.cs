@@ -273,7 +273,7 @@ namespace PsdSlimmer
         {
             // hh would wrap at 24 hours, so large spans print total hours first; 125 h 3 min 4 s
             // becomes "125:03:04".
-            if (t.TotalHours >= 100) return ((int)t.TotalHours).ToString() + t.ToString(@"\:mm\:ss");
+            if (t.TotalHours >= 24) return ((int)t.TotalHours).ToString() + t.ToString(@"\:mm\:ss");
             return t.ToString(@"hh\:mm\:ss");
         }
 
