@@ -511,6 +511,8 @@ internal static class UninstallHelper {
             // Probe gets 15 s and stop gets 30 s, which covers its internal 20 s budget plus
             // startup. Every other stage gets 60 s.
             int timeout = args[0] == "probe" ? 15000 : args[0] == "stop" ? 30000 : 60000;
+            // A message left by an earlier run is cleared, so only this stage's error is relayed.
+            try { File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UninstallHelper-error.txt")); } catch {}
             string self = Assembly.GetExecutingAssembly().Location;
             StringBuilder command = new StringBuilder(QuoteArgument(self) + " --isolated-worker");
             foreach (string s in args) command.Append(" " + QuoteArgument(s));
