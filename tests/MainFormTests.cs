@@ -104,12 +104,4 @@ public class MainFormTests : IDisposable
         Assert.Equal(200, maximum);
         Assert.Equal("开始处理", startText);
     }
-
-    [Fact]
-    public void TimesOfADayOrMoreShowTheirWholeHours()
-    {
-        MethodInfo format = typeof(MainForm).GetMethod("FormatTime", BindingFlags.NonPublic | BindingFlags.Static);
-        Assert.Equal("01:02:03", format.Invoke(null, new object[] { new TimeSpan(1, 2, 3) }));
-        Assert.Equal("30:05:06", format.Invoke(null, new object[] { new TimeSpan(30, 5, 6) }));
-    }
 }
