@@ -221,10 +221,10 @@ internal static class UninstallHelper {
                     IntPtr s = OpenProcess(0x101001, false, p.Id);
                     if (s == IntPtr.Zero) { if (IsStillRunning(p.Handle)) throw new IOException("Cannot open process " + p.Id + " (" + Marshal.GetLastWin32Error() + "): " + p.Image); continue; }
                     try {
-                        long ignored, a, b, c;
+                        long created, exited, kernelTime, userTime;
                         // A different creation time means the PID now belongs to another process,
                         // which must not be stopped.
-                        if (!GetProcessTimes(s, out a, out b, out c, out ignored) || a != p.Start) continue;
+                        if (!GetProcessTimes(s, out created, out exited, out kernelTime, out userTime) || created != p.Start) continue;
                         if (IsStillRunning(s)) {
                             bool sent = RequestGracefulClose(p.Id);
                             // This is the fallback close request, sent only when the start time
@@ -275,7 +275,7 @@ internal static class UninstallHelper {
     private static void RemoveProductSettings(string root, string product) {
         string p = Path.Combine(root, "GraphicExplorer.ini");
         if (!File.Exists(p)) return;
-        String section = "";
+        string section = "";
         List<string> keep = new List<string>();
         string tool = product == "psd-psb-safe-slim" ? "psd-slim" : product == "psd-layer-batch-export" ? "layer-export" : product;
         foreach (string raw in File.ReadAllLines(p, Encoding.UTF8)) {
